@@ -66,10 +66,7 @@ namespace VALMEBEX.IceLink.Opus
 				EncoderConfig config = CodecConfig;
 				double quality = (value < 0 ? 0 : value > 1 ? 1 : value);
 				config.Complexity = (int)(quality * 10);
-				if (_Encoder != null)
-				{
-					SetCodecConfig(config);
-				}
+				SetCodecConfig(config);
 			}
 		}
 
@@ -86,10 +83,7 @@ namespace VALMEBEX.IceLink.Opus
 			{
 				EncoderConfig config = CodecConfig;
 				config.PacketLossPercent = value;
-				if (_Encoder != null)
-				{
-					SetCodecConfig(config);
-				}
+				SetCodecConfig(config);
 			}
 		}
 

@@ -189,5 +189,19 @@ namespace VALMEBEX.IceLink.Opus.Tests
             Assert.Equal(2, packets.Count);
             Assert.NotEmpty(packets[1].DataBuffer.Data);
         }
+
+        [Fact]
+        public void QualityAndLossTriggerSetBeforeTheFirstFrameAreKeptAndUsed()
+        {
+            var encoder = new Encoder { Quality = 0.3, PercentLossToTriggerFEC = 7 };
+            Assert.Equal(0.3, encoder.Quality);
+            Assert.Equal(7, encoder.PercentLossToTriggerFEC);
+
+            encoder.ProcessFrame(Tone(0));
+            encoder.ProcessSdpMediaDescription(MediaDescription.Parse(Offer), true, false);
+            Report(encoder, 0, 0.2);
+            Assert.False(encoder.CodecConfig.ForwardErrorCorrection);
+            Assert.Equal(3, encoder.CodecConfig.Complexity);
+        }
     }
 }
