@@ -14,6 +14,7 @@ namespace VALMEBEX.IceLink.Opus
 		private long _ReportsReceived;
 		private double _SmoothedFractionLoss;
 		private double _LastPercentLoss;
+		private int _PercentLossToTriggerFEC;
 		public EncoderConfig CodecConfig
 		{
 			get
@@ -77,13 +78,11 @@ namespace VALMEBEX.IceLink.Opus
 		{
 			get
 			{
-				return _CodecConfig.PacketLossPercent;
+				return _PercentLossToTriggerFEC;
 			}
 			set
 			{
-				EncoderConfig config = CodecConfig;
-				config.PacketLossPercent = value;
-				SetCodecConfig(config);
+				_PercentLossToTriggerFEC = value;
 			}
 		}
 
@@ -168,7 +167,7 @@ namespace VALMEBEX.IceLink.Opus
                 }
                 _Encoder = new Native(true, Config.ClockRate, Config.ChannelCount, _PacketTime);
                 EncoderConfig config = CodecConfig;
-                config.ForwardErrorCorrection = enableFec;
+                config.ForwardErrorCorrection = enableFec && !DisableFec;
                 SetCodecConfig(config);
                 _Encoder.Bitrate = Bitrate;
 			}
@@ -243,7 +242,7 @@ namespace VALMEBEX.IceLink.Opus
                     }
                 }
 
-                if (reconfigure)
+                if (reconfigure || config.PacketLossPercent != _CodecConfig.PacketLossPercent)
                 {
                     SetCodecConfig(config);
                 }

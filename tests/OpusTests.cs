@@ -153,6 +153,15 @@ namespace VALMEBEX.IceLink.Opus.Tests
             encoder.DisableFec = false;
             Report(encoder, 1234, 0.5);
             Assert.True(encoder.CodecConfig.ForwardErrorCorrection);
+            // Each later report updates the encoder's loss estimate, which shapes its FEC data.
+            Report(encoder, 1234, 0.5);
+            Assert.Equal(34, encoder.CodecConfig.PacketLossPercent);
+
+            // DisableFec also holds when the remote side offers FEC before the first frame.
+            var disabled = FecEncoder();
+            disabled.DisableFec = true;
+            disabled.ProcessFrame(Tone(0));
+            Assert.False(disabled.CodecConfig.ForwardErrorCorrection);
         }
 
         [Fact]
@@ -202,6 +211,13 @@ namespace VALMEBEX.IceLink.Opus.Tests
             Report(encoder, 0, 0.2);
             Assert.False(encoder.CodecConfig.ForwardErrorCorrection);
             Assert.Equal(3, encoder.CodecConfig.Complexity);
+
+            // The trigger is not the encoder's loss estimate: each keeps its own value.
+            Assert.Equal(5, encoder.CodecConfig.PacketLossPercent);
+            Report(encoder, 0, 0.4);
+            Assert.True(encoder.CodecConfig.ForwardErrorCorrection);
+            Assert.Equal(13, encoder.CodecConfig.PacketLossPercent);
+            Assert.Equal(7, encoder.PercentLossToTriggerFEC);
         }
     }
 }
