@@ -147,7 +147,7 @@ namespace VALMEBEX.IceLink.Opus
             }
             set
             {
-                _Config.ForwardErrorCorrection = (value == true ? 1 : 0);
+                _Config.ForwardErrorCorrection = (value ? 1 : 0);
             }
         }
 
@@ -177,7 +177,7 @@ namespace VALMEBEX.IceLink.Opus
             }
             set
             {
-                _Config.IsVbr = (value == true ? 1 : 0);
+                _Config.IsVbr = (value ? 1 : 0);
             }
         }
 
@@ -192,7 +192,7 @@ namespace VALMEBEX.IceLink.Opus
             }
             set
             {
-                _Config.UseConstrainedVBR = (value == true ? 1 : 0);
+                _Config.UseConstrainedVBR = (value ? 1 : 0);
             }
         }
         
@@ -239,7 +239,7 @@ namespace VALMEBEX.IceLink.Opus
             }
             set
             {
-                _Config.IsPredictionDisabled = (value == true ? 1 : 0);
+                _Config.IsPredictionDisabled = (value ? 1 : 0);
             }
         }
 
