@@ -21,7 +21,7 @@ namespace VALMEBEX.IceLink.Opus
 		/// <summary>
 		/// Creates a new instance of Decoder.
 		/// </summary>
-		public Decoder() : this(new Format().Config) { }
+		public Decoder() : this(Format.DefaultConfig) { }
 
 		/// <summary>
 		/// Creates a new instance of Decoder.
@@ -88,7 +88,6 @@ namespace VALMEBEX.IceLink.Opus
 				}
 
 				//Try for packet loss concealment.
-				double duration = 0;
 				while (MissingDuration > 0)
 				{
 					AudioBuffer decodedBuffer = DecodePlc();
@@ -104,7 +103,6 @@ namespace VALMEBEX.IceLink.Opus
                     }
 
 					MissingDuration -= decodedDuration;
-					duration += decodedDuration;
 					buffers.Insert(0, decodedBuffer);
 				}
 

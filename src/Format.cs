@@ -19,11 +19,6 @@ namespace VALMEBEX.IceLink.Opus
 		/// <summary>
 		/// Creates a new instance of Format.
 		/// </summary>
-		public Format() : this(DefaultConfig) { }
-
-		/// <summary>
-		/// Creates a new instance of Format.
-		/// </summary>
 		public Format(AudioConfig config) : base("opus", config) { }
 	}
 }
